@@ -1,0 +1,5 @@
+namespace valdaRia.Core.Domain.Constants;
+
+public static class E_InvoiceConstant
+{
+}
