@@ -118,9 +118,8 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
                 BucketName = cloudFlareStorageSetting.R2Bucket,
                 Key = $"{companyCode.ToUpper()}/{preFix}/{fileName}"
             });
-            // Exceptions are not caught here; a missing key usually still returns a success-class
-            // status rather than OK, so callers may see false.
-            return response.HttpStatusCode == System.Net.HttpStatusCode.OK;
+            // Exceptions are not caught here; S3 and R2 answer a delete with 204 No Content.
+            return response.HttpStatusCode is System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.NoContent;
         }
 
         public async Task<StorageFileInfo?> ReadFileWithOutPreFixAsync(string companyCode, string fileName, CancellationToken cancellationToken = default)
@@ -376,9 +375,8 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
         {
             try
             {
-                // Unlike other methods, the company code is not upper-cased here, so the caller's
-                // case forms the key.
-                var key = $"{companyCode}/{preFix}";
+                // The company code is upper-cased, as in every other member.
+                var key = $"{companyCode.ToUpper()}/{preFix}";
                 using (var memoryStream = new MemoryStream(fileContent))
                 {
                     var request = new PutObjectRequest()
