@@ -23,6 +23,4 @@ for _ in $(seq 100); do [ -s "$data/port" ] && break; sleep 0.1; done
 [ -s "$data/port" ] || { echo "S3 stand-in did not start" >&2; exit 1; }
 export AWS_ENDPOINT_URL_S3="https://127.0.0.1:$(cat "$data/port")"
 export SSL_CERT_FILE="$here/cert/bundle.pem"
-status=0
-"$@" || status=$?
-exit $status
+"$@"
