@@ -21,7 +21,7 @@ db.CompanyStorageProviders.Add(new CompanyStorageProvider
 {
     CompanyCode = "GLOBEX", IsActive = true, StorageProviderType = ProviderType.AmazonS3,
     ConnectionString = JsonConvert.SerializeObject(new { BucketName = "storage", AccessKey = "S3RVER", SecretKey = "S3RVER",
-        InboxPath = "inbox", OutboxPath = "outbox", Region = "us-east-1" })
+        InboxPath = "GLOBEX/inbox", OutboxPath = "outbox", Region = "us-east-1" })
 });
 db.CompanyStorageProviders.Add(new CompanyStorageProvider { CompanyCode = "ACME", IsActive = true, StorageProviderType = ProviderType.CloudflareR2 });
 db.MasterTypes.Add(new MasterType

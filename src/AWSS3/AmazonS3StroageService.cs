@@ -171,9 +171,9 @@ public sealed class AmazonS3StroageService(CompanyStorageProvider companyStorage
     {
         try
         {
-            // The key becomes the uppercased company code followed by the prefix name. The prefix
-            // name contains no outputPath, so Replace leaves it unchanged except for separators.
-            var path = CreatePath(companyCode.ToUpper(), preFix.ToString());
+            // The key becomes the uppercased company code followed by the prefix name, e.g.
+            // "ACME/inbox", so each company's files stay apart.
+            var path = $"{companyCode.ToUpper()}/{preFix}";
 
             using var memoryStream = new MemoryStream(fileContent);
 

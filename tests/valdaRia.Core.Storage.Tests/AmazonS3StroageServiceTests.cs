@@ -10,7 +10,7 @@ namespace valdaRia.Core.Storage.Tests;
 public class AmazonS3StroageServiceTests
 {
     private static async Task<AmazonS3StroageService> S3Async(string outputPath = @"C:\out") =>
-        (AmazonS3StroageService)await Given.StorageAsync("GLOBEX", outputPath, "r2-storage", Given.Row("GLOBEX", ProviderType.AmazonS3));
+        (AmazonS3StroageService)await Given.StorageAsync("GLOBEX", outputPath, "r2-storage", Given.Row("GLOBEX", ProviderType.AmazonS3, inboxPath: "GLOBEX/inbox"));
 
     private static async Task<string> ReadAsync(AmazonS3StroageService s3, string key, int length)
     {
@@ -32,7 +32,7 @@ public class AmazonS3StroageServiceTests
         await s3.ReadFileAsync(listed, buffer);
 
         Assert.DoesNotContain(files, f => f.Name == "empty.xml");
-        Assert.StartsWith("inbox/", listed.Path);
+        Assert.Equal("GLOBEX/inbox/listed.xml", listed.Path);
         Assert.Equal("<listed/>", Encoding.UTF8.GetString(buffer));
     }
 
