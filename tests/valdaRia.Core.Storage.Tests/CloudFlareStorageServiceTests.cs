@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using Amazon.S3;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Core.Domain.Models.Enums;
 
@@ -27,6 +28,8 @@ public class CloudFlareStorageServiceTests
         Assert.Equal("<written/>", Text(await r2.ReadFileWithOutPreFixAsync("R2WRITE", "outbox/x/b.xml")));
         Assert.Equal("<copied/>", Text(await r2.ReadFileWithOutPreFixAsync("R2WRITE", "outbox/x/c.xml")));
         Assert.Equal("<full/>", Text(await r2.ReadFileWithOutPreFixAsync("R2WRITE", "full/d.xml")));
+        using var noBucket = await Given.R2Async("R2WRITE", r2Bucket: "missing-bucket");
+        await Assert.ThrowsAsync<AmazonS3Exception>(() => noBucket.WriteAsync(@"C:\out\x\e.xml", Bytes("<e/>")));
     }
 
     [Fact]

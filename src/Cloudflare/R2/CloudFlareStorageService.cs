@@ -358,16 +358,19 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
                         DisablePayloadSigning = true,
                     };
 
-                    // After this write the stream position sits at the end of the data, and it is
-                    // not rewound before the upload.
                     await request.InputStream.WriteAsync(buffer, cancellationToken);
+                    // Rewound so the upload sends the bytes just written rather than starting at
+                    // the end.
+                    request.InputStream.Position = 0;
 
                     await S3Client.PutObjectAsync(request, cancellationToken).ConfigureAwait(false);
                 }
             }
             catch (AmazonS3Exception amazonS3Exception)
             {
+                // The error is printed and rethrown, so the caller knows the file was not stored.
                 Console.WriteLine($"Error write object: '{amazonS3Exception.Message}'");
+                throw;
             }
         }
 
