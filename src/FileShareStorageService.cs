@@ -58,9 +58,9 @@ public sealed class FileShareStorageService : IStorageService, IDisposable
         // FileShare.Read lets other readers open the file while this read runs, but a writer
         // holding it open makes the open fail.
         await using var fs = new FileStream(fileInfo.Path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        // A single ReadAsync may fill less than the buffer; the byte count it returns is not
-        // checked here.
-        await fs.ReadAsync(buffer, cancellationToken);
+        // A single ReadAsync may fill less than the buffer, so reading goes on until the buffer is
+        // full or the file ends.
+        await fs.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false, cancellationToken);
     }
 
     public async Task WriteAsync(string path, ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)

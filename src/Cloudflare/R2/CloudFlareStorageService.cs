@@ -21,6 +21,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
         private readonly CloudFlareStorageSetting cloudFlareStorageSetting;
         private readonly Company _company;
         private readonly string outputPath;
+        private AmazonS3Client? s3Client;
 
         public CloudFlareStorageService(MasterType cloudFlareStorageSetting, Company company, string outputPath)
         {
@@ -33,8 +34,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
 
         public StorageProvider Type => StorageProvider.CloudFlareR2;
         /// <summary>
-        /// Every access builds a new client, so each call in a method talks through its own client
-        /// instance.
+        /// The client is created on first use and reused afterwards; Dispose disposes it.
         /// </summary>
         private AmazonS3Client S3Client
         {
@@ -46,7 +46,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
                 {
                     ServiceURL = cloudFlareStorageSetting.R2Url,
                 };
-                return new AmazonS3Client(credentials, config);
+                return s3Client ??= new AmazonS3Client(credentials, config);
             }
         }
 
@@ -85,9 +85,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
 
         public void Dispose()
         {
-            // This builds a fresh client and disposes that one, not any client used by earlier
-            // calls.
-            S3Client?.Dispose();
+            s3Client?.Dispose();
         }
 
 
@@ -164,7 +162,8 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
                 {
                     return null;
                 }
-                return response.S3Objects.Where(it => it.Size > 0).Select(it => new StorageFileInfo(it.Key)
+                // Only the exact key counts; the prefix listing also returns longer names.
+                return response.S3Objects.Where(it => it.Size > 0 && it.Key == $"{companyCode.ToUpper()}/{preFix}/{fileName}").Select(it => new StorageFileInfo(it.Key)
                 {
                     Length = it.Size,
                 }).FirstOrDefault();
