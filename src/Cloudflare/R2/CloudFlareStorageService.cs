@@ -40,13 +40,14 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
         {
             get
             {
+                if (s3Client is not null) return s3Client;
                 var credentials = new BasicAWSCredentials(cloudFlareStorageSetting.AccessKey, cloudFlareStorageSetting.SecretKey);
 
                 var config = new AmazonS3Config
                 {
                     ServiceURL = cloudFlareStorageSetting.R2Url,
                 };
-                return s3Client ??= new AmazonS3Client(credentials, config);
+                return s3Client = new AmazonS3Client(credentials, config);
             }
         }
 
@@ -152,10 +153,11 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
         {
             try
             {
+                var key = $"{companyCode.ToUpper()}/{preFix.ToString()}/{fileName}";
                 var response = await S3Client.ListObjectsV2Async(new ListObjectsV2Request
                 {
                     BucketName = cloudFlareStorageSetting.R2Bucket,
-                    Prefix = $"{companyCode.ToUpper()}/{preFix.ToString()}/{fileName}"
+                    Prefix = key
                 }, cancellationToken);
 
                 if (response.HttpStatusCode != System.Net.HttpStatusCode.OK)
@@ -163,7 +165,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
                     return null;
                 }
                 // Only the exact key counts; the prefix listing also returns longer names.
-                return response.S3Objects.Where(it => it.Size > 0 && it.Key == $"{companyCode.ToUpper()}/{preFix}/{fileName}").Select(it => new StorageFileInfo(it.Key)
+                return response.S3Objects.Where(it => it.Size > 0 && it.Key == key).Select(it => new StorageFileInfo(it.Key)
                 {
                     Length = it.Size,
                 }).FirstOrDefault();
