@@ -107,7 +107,7 @@ public sealed class AmazonS3StroageService(CompanyStorageProvider companyStorage
 
     public async Task WriteAsync(string path, ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
     {
-        var outputPath = CreatePath(OutboxPath, path);
+        var writePath = CreatePath(OutboxPath, path);
 
         using var stream = new MemoryStream();
 
@@ -116,7 +116,7 @@ public sealed class AmazonS3StroageService(CompanyStorageProvider companyStorage
             BucketName = amazonS3StorageSetting.BucketName,
             AutoCloseStream = true,
             InputStream = stream,
-            Key = outputPath
+            Key = writePath
         };
 
         await request.InputStream.WriteAsync(buffer, cancellationToken);
@@ -130,14 +130,14 @@ public sealed class AmazonS3StroageService(CompanyStorageProvider companyStorage
 
     public async Task CopyAsync(string source, string destination, bool overwrite = false)
     {
-        var outputPath = CreatePath(OutboxPath, destination);
+        var writePath = CreatePath(OutboxPath, destination);
 
         var request = new PutObjectRequest
         {
             BucketName = amazonS3StorageSetting.BucketName,
             AutoCloseStream = true,
             FilePath = source,
-            Key = outputPath
+            Key = writePath
         };
 
         await this.AwsClient.PutObjectAsync(request).ConfigureAwait(continueOnCapturedContext: false);

@@ -181,10 +181,10 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
         {
             try
             {
-                var request = await S3Client.ListBucketsAsync();
+                var listBucketsResponse = await S3Client.ListBucketsAsync();
                 // Returns false when the bucket already exists, the same value as a failed create;
                 // companyCode is not used.
-                if (request != null && request.Buckets.Any(c => c.BucketName.Equals(cloudFlareStorageSetting.R2Bucket)))
+                if (listBucketsResponse != null && listBucketsResponse.Buckets.Any(c => c.BucketName.Equals(cloudFlareStorageSetting.R2Bucket)))
                 {
                     return false;
                 }
@@ -470,7 +470,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
             else
             {
                 // Name uses the current zoned time, e.g. Files_20240131_142500.zip.
-                var fileValue = $"Files_{ZonedDateTime.ZonedDateTimeHelper.Now:yyyyMMdd_HHmmss}.zip";
+                var zipFileName = $"Files_{ZonedDateTime.ZonedDateTimeHelper.Now:yyyyMMdd_HHmmss}.zip";
                 return new PushStreamResult(
                     outputStream =>
                     {
@@ -481,17 +481,17 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
                         {
                             // Entries use the bare file name, so two files with the same name give
                             // duplicate entries.
-                            var zz = zip.CreateEntry(item.Name);
+                            var entry = zip.CreateEntry(item.Name);
                             using var ms = new MemoryStream(item.Content.ToArray());
-                            using (var cc = zz.Open())
+                            using (var entryStream = entry.Open())
                             {
-                                ms.CopyTo(cc);
+                                ms.CopyTo(entryStream);
                             }
                         }
                         return Task.CompletedTask;
                     },
                     "application/octet-stream",
-                    fileValue);
+                    zipFileName);
             }
 
         }
