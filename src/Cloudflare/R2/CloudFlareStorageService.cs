@@ -51,8 +51,8 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
             }
         }
 
-        public string InboxPath => valdaRia.Core.Domain.Models.Enums.StorageR2PreFix.inbox.ToString();
-        public string OutboxPath => valdaRia.Core.Domain.Models.Enums.StorageR2PreFix.outbox.ToString();
+        public string InboxPath => StorageR2PreFix.inbox.ToString();
+        public string OutboxPath => StorageR2PreFix.outbox.ToString();
 
 
 
@@ -153,7 +153,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
         {
             try
             {
-                var key = $"{companyCode.ToUpper()}/{preFix.ToString()}/{fileName}";
+                var key = $"{companyCode.ToUpper()}/{preFix}/{fileName}";
                 var response = await S3Client.ListObjectsV2Async(new ListObjectsV2Request
                 {
                     BucketName = cloudFlareStorageSetting.R2Bucket,
@@ -306,7 +306,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
             var request = new GetObjectRequest
             {
                 BucketName = cloudFlareStorageSetting.R2Bucket,
-                Key = NormalizePath($"{companyCode.ToUpper()}/{preFix.ToString()}/{fileName}")
+                Key = NormalizePath($"{companyCode.ToUpper()}/{preFix}/{fileName}")
             };
 
             using var response = await S3Client.GetObjectAsync(request, cancellationToken);
@@ -332,7 +332,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
         /// </summary>
         private static void LogReadFileSuccess(GetObjectRequest request, StorageFileInfo fileInfo)
         {
-            Exceptionless.ExceptionlessClient.Default
+            ExceptionlessClient.Default
                 .CreateFeatureUsage("Read File From R2")
                 .AddObject(request.BucketName, "request.bucketName")
                 .AddObject(request.Key, "request.key")
@@ -394,7 +394,7 @@ namespace valdaRia.Core.Storage.Cloudflare.R2
                     // The cancellation token is not passed to the upload.
                     var response = await S3Client.PutObjectAsync(request);
 
-                    Exceptionless.ExceptionlessClient.Default.CreateLog("R2",
+                    ExceptionlessClient.Default.CreateLog("R2",
                         $"File {fileName} uploaded to {key}")
                         .AddObject(request.Key, "request.key")
                         .AddObject(request.BucketName, "request.bucketName")
